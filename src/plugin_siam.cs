@@ -358,6 +358,7 @@ namespace plugins
                 tcDadosServico destserv = destinf.Servico;
                 nfsetipos.tcDadosServico origserv = originf.Servico;
                 destrps.Id = origrps.Id;
+                destinf.Id = originf.Id;
                 destrps.IdentificacaoRps = new tcIdentificacaoRps();
                 destrps.IdentificacaoRps.Numero = origrps.IdentificacaoRps.Numero;
                 destrps.IdentificacaoRps.Serie = origrps.IdentificacaoRps.Serie;
