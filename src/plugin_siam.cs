@@ -92,6 +92,7 @@ namespace plugins
                 proxysiam.ClientCertificates.Add(certificado);
             }
 
+            System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
             XMLMessage ret = proxysiam.EnviarLoteRpsSincronoEnvio(xml);
             string respostaxml = ret.xmlString;
             Log.WriteLine("RESPOSTA\r\n" + respostaxml);
@@ -279,9 +280,6 @@ namespace plugins
 
         private void GravaRetornoConsultarLote(string resposta, string chave)
         {
-            // The folder is created here before writing the one-line error reply.
-            if (!System.IO.Directory.Exists("lotes"))
-                System.IO.Directory.CreateDirectory("lotes");
             System.IO.StreamWriter sw = new System.IO.StreamWriter(CaminhoLote(chave));
             sw.WriteLine(resposta);
             sw.Close();
@@ -290,12 +288,15 @@ namespace plugins
         /// <summary>
         /// Resolves a key to a full path and refuses any path that escapes the lotes folder. The
         /// trailing separator means a sibling such as "lotesX" does not pass the prefix test, and a
-        /// key like "..\x" throws ArgumentException.
+        /// key like "..\x" throws ArgumentException. The folder is created here, before any file
+        /// in it is written.
         /// </summary>
         private static string CaminhoLote(string chave)
         {
+            if (!System.IO.Directory.Exists("lotes"))
+                System.IO.Directory.CreateDirectory("lotes");
             string pasta = System.IO.Path.GetFullPath("lotes").TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
-            string caminho = System.IO.Path.GetFullPath(@"lotes\" + chave);
+            string caminho = System.IO.Path.GetFullPath(System.IO.Path.Combine("lotes", chave));
             if (!caminho.StartsWith(pasta, StringComparison.OrdinalIgnoreCase))
                 throw new ArgumentException("Chave de arquivo inválida: " + chave);
             return caminho;
