@@ -182,7 +182,7 @@ namespace plugins
             Log.WriteLine("plugin_siam BeltaroConsultarNfseRps " + VERSAO);
             // The order CNPJ.Numero.Serie must match the key that GravaArquivosConsulta builds for
             // the second file.
-            string protocoloabrasf = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie;
+            string protocoloabrasf = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "." + long.Parse(envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero).ToString() + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie;
             resposta = ConverteConsultarResposta("ConsultarNfseRpsResposta", protocoloabrasf);
         }
 
@@ -213,7 +213,7 @@ namespace plugins
             lista = doc.GetElementsByTagName("Protocolo", "*");
             string protocolo = lista[0].InnerText;
             // Parsing as long strips leading zeros, so RPS "00012" is stored under "12". The
-            // ConsultarNfseRps key at line 139 uses the number exactly as the caller sends it.
+            // ConsultarNfseRps key parses the caller's number the same way.
             long auximportante = long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero);
             string rpsnumero = auximportante.ToString();
             string rpsserie = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie;
@@ -241,9 +241,8 @@ namespace plugins
             sw.WriteLine(auxdata.ToString("yyyy-MM-ddTHH:mm:ss"));
             sw.WriteLine(nfsenumero);
             sw.WriteLine(nfsecodigo);
-            // The reply is read back with a single ReadLine. If the XML spans several lines,
-            // deserialization sees only the first line and the query falls back to placeholder
-            // values.
+            // The reply is read back to the end of the file, so an XML that spans several lines
+            // is read whole.
             sw.WriteLine(doc.InnerXml);
             sw.Close();
             Log.WriteLine("arquivo 1 gravado com sucesso");
@@ -516,7 +515,7 @@ namespace plugins
                 // code and dates.
                 try
                 {
-                    string lotexml = sr.ReadLine();
+                    string lotexml = sr.ReadToEnd();
                     System.IO.Stream stream = new System.IO.MemoryStream(512000);
                     byte[] buffer = System.Text.Encoding.UTF8.GetBytes(lotexml);
                     stream.Write(buffer, 0, buffer.Length);

@@ -56,5 +56,69 @@ namespace tests
             Assert.Contains("<Situacao>3</Situacao>", erro);
             Assert.Contains("<Mensagem>RPS 12 série A já foi emitido</Mensagem>", erro);
         }
+
+        /// <summary>
+        /// The first NFS-e that the stand-in issued for the lot, with the lot's own values.
+        /// </summary>
+        private static void ConfereNfse(string resposta, string protocolo)
+        {
+            string emitida = File.ReadAllText(Path.Combine("lotes", CNPJ + "." + protocolo));
+            Assert.Contains("<Numero>1</Numero><CodigoVerificacao>" + Regex.Match(emitida, "<CodigoVerificacao>([0-9A-F]{8})<").Groups[1].Value + "</CodigoVerificacao>", resposta);
+            Assert.Contains("<ValorLiquidoNfse>913.50</ValorLiquidoNfse>", resposta);
+            Assert.Contains("<ValorServicos>1000.00</ValorServicos>", resposta);
+            Assert.Contains("<Discriminacao>Suporte técnico em informática\nManutenção do sistema de notas</Discriminacao>", resposta);
+            Assert.Contains("<Uf>SP</Uf>", resposta);
+        }
+
+        [Fact]
+        public void ConsultarLoteRps()
+        {
+            string protocolo = Envia(), aceito = "", recusado = "", desconhecido = "";
+            Envia();
+            plugin.BeltaroConsultarLoteRps(ConsultaLote(protocolo), url, null, ref aceito);
+            plugin.BeltaroConsultarLoteRps(ConsultaLote("A.12"), url, null, ref recusado);
+            plugin.BeltaroConsultarLoteRps(ConsultaLote("999"), url, null, ref desconhecido);
+            Assert.StartsWith("<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse><CompNfse>", aceito);
+            ConfereNfse(aceito, protocolo);
+            Assert.StartsWith("<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>3</Situacao>", recusado);
+            Assert.Contains("<Mensagem>RPS 12 série A já foi emitido</Mensagem>", recusado);
+            Assert.Contains("<Situacao>3</Situacao>", desconhecido);
+            Assert.Contains("<Mensagem>Arquivo " + CNPJ + ".999 não encontrado na pasta lotes!</Mensagem>", desconhecido);
+        }
+
+        private static BeltaroConsultarLoteRpsEnvio ConsultaLote(string protocolo)
+        {
+            BeltaroConsultarLoteRpsEnvio envio = new BeltaroConsultarLoteRpsEnvio { ConsultarLoteRpsEnvio = new ConsultarLoteRpsEnvio { Protocolo = protocolo } };
+            envio.ConsultarLoteRpsEnvio.Prestador = new tcIdentificacaoPrestador { CpfCnpj = new tcCpfCnpj { Item = CNPJ } };
+            return envio;
+        }
+
+        [Fact]
+        public void ConsultarNfseRps()
+        {
+            string protocolo = Envia();
+            foreach (string numero in new string[] { "12", "00012" })
+            {
+                BeltaroConsultarNfseRpsEnvio envio = new BeltaroConsultarNfseRpsEnvio { ConsultarNfseRpsEnvio = new ConsultarNfseRpsEnvio() };
+                envio.ConsultarNfseRpsEnvio.Prestador = new tcIdentificacaoPrestador { CpfCnpj = new tcCpfCnpj { Item = CNPJ } };
+                envio.ConsultarNfseRpsEnvio.IdentificacaoRps = new tcIdentificacaoRps { Numero = numero, Serie = "A" };
+                string resposta = "";
+                plugin.BeltaroConsultarNfseRps(envio, url, null, ref resposta);
+                Assert.StartsWith("<ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><CompNfse>", resposta);
+                ConfereNfse(resposta, protocolo);
+            }
+        }
+
+        [Fact]
+        public void ConsultarNfse()
+        {
+            string protocolo = Envia(), resposta = "";
+            BeltaroConsultarNfseEnvio envio = new BeltaroConsultarNfseEnvio { ConsultarNfseFaixaEnvio = new ConsultarNfseFaixaEnvio() };
+            envio.ConsultarNfseFaixaEnvio.Prestador = new tcIdentificacaoPrestador { CpfCnpj = new tcCpfCnpj { Item = CNPJ } };
+            envio.ConsultarNfseFaixaEnvio.Faixa = new ConsultarNfseFaixaEnvioFaixa { NumeroNfseInicial = "1" };
+            plugin.BeltaroConsultarNfse(envio, url, null, ref resposta);
+            Assert.StartsWith("<ConsultarNfseFaixaResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaNfse><CompNfse>", resposta);
+            ConfereNfse(resposta, protocolo);
+        }
     }
 }
