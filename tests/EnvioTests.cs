@@ -86,11 +86,14 @@ namespace tests
             Assert.Contains("<Mensagem>Arquivo " + CNPJ + ".999 não encontrado na pasta lotes!</Mensagem>", desconhecido);
         }
 
+        private static tcIdentificacaoPrestador Prestador()
+        {
+            return new tcIdentificacaoPrestador { CpfCnpj = new tcCpfCnpj { Item = CNPJ } };
+        }
+
         private static BeltaroConsultarLoteRpsEnvio ConsultaLote(string protocolo)
         {
-            BeltaroConsultarLoteRpsEnvio envio = new BeltaroConsultarLoteRpsEnvio { ConsultarLoteRpsEnvio = new ConsultarLoteRpsEnvio { Protocolo = protocolo } };
-            envio.ConsultarLoteRpsEnvio.Prestador = new tcIdentificacaoPrestador { CpfCnpj = new tcCpfCnpj { Item = CNPJ } };
-            return envio;
+            return new BeltaroConsultarLoteRpsEnvio { ConsultarLoteRpsEnvio = new ConsultarLoteRpsEnvio { Prestador = Prestador(), Protocolo = protocolo } };
         }
 
         [Fact]
@@ -100,7 +103,7 @@ namespace tests
             foreach (string numero in new string[] { "12", "00012" })
             {
                 BeltaroConsultarNfseRpsEnvio envio = new BeltaroConsultarNfseRpsEnvio { ConsultarNfseRpsEnvio = new ConsultarNfseRpsEnvio() };
-                envio.ConsultarNfseRpsEnvio.Prestador = new tcIdentificacaoPrestador { CpfCnpj = new tcCpfCnpj { Item = CNPJ } };
+                envio.ConsultarNfseRpsEnvio.Prestador = Prestador();
                 envio.ConsultarNfseRpsEnvio.IdentificacaoRps = new tcIdentificacaoRps { Numero = numero, Serie = "A" };
                 string resposta = "";
                 plugin.BeltaroConsultarNfseRps(envio, url, null, ref resposta);
@@ -114,7 +117,7 @@ namespace tests
         {
             string protocolo = Envia(), resposta = "";
             BeltaroConsultarNfseEnvio envio = new BeltaroConsultarNfseEnvio { ConsultarNfseFaixaEnvio = new ConsultarNfseFaixaEnvio() };
-            envio.ConsultarNfseFaixaEnvio.Prestador = new tcIdentificacaoPrestador { CpfCnpj = new tcCpfCnpj { Item = CNPJ } };
+            envio.ConsultarNfseFaixaEnvio.Prestador = Prestador();
             envio.ConsultarNfseFaixaEnvio.Faixa = new ConsultarNfseFaixaEnvioFaixa { NumeroNfseInicial = "1" };
             plugin.BeltaroConsultarNfse(envio, url, null, ref resposta);
             Assert.StartsWith("<ConsultarNfseFaixaResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaNfse><CompNfse>", resposta);

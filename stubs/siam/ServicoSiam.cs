@@ -89,9 +89,10 @@ namespace stub_siam
                     if (!verificador.CheckSignature())
                         Mensagem(mensagens, "E01", descricao + ": assinatura inválida");
                 }
-                if (rpsEmitidos.Contains(cnpj + "." + descricao))
+                string chave = cnpj + "." + descricao;
+                if (rpsEmitidos.Contains(chave))
                     Mensagem(mensagens, "E02", descricao + " já foi emitido");
-                chaves.Add(cnpj + "." + descricao);
+                chaves.Add(chave);
             }
             if (mensagens.HasChildNodes)
             {
