@@ -119,16 +119,16 @@ namespace plugins
             {
                 Log.WriteLine("Nota com erros");
                 XmlNodeList mensagemlista = xmldoc.GetElementsByTagName("Mensagem", "*");
-                Log.WriteLine("Lista erros : " + mensagemlista.Count + "|" + mensagemlista[0].InnerText);
+                Log.WriteLine("Lista erros : " + mensagemlista.Count + "|" + (mensagemlista.Count > 0 ? mensagemlista[0].InnerText : ""));
                 if (mensagemlista != null && mensagemlista.Count > 0)
                 {
                     for (int i = 0; i < mensagemlista.Count; i++)
                     {
                         XmlNode n = mensagemlista[i];
                         Log.WriteLine("erro: " + n.InnerText);
-                        string erromsg = n.InnerText;
-                        // Every service message is reported with the fixed code E99, since the
-                        // reply text is passed through as-is.
+                        string erromsg = System.Security.SecurityElement.Escape(n.InnerText);
+                        // Every service message is reported with the fixed code E99, since only
+                        // the reply text is passed through, escaped for the XML.
                         respostamensagem += "<MensagemRetorno><Codigo>E99</Codigo><Mensagem>" + erromsg + "</Mensagem></MensagemRetorno>";
                     }
                 }
@@ -526,11 +526,11 @@ namespace plugins
                     // kind throws, which leads to the placeholder values.
                     EnviarLoteRpsSincronoRespostaListaNfse nfse = (EnviarLoteRpsSincronoRespostaListaNfse)objetolote.Item;
 
-                    auxvalorliquido = nfse.CompNfse[0].Nfse.InfNfse.ValoresNfse.ValorLiquidoNfse.ToString();
+                    auxvalorliquido = nfse.CompNfse[0].Nfse.InfNfse.ValoresNfse.ValorLiquidoNfse.ToString(System.Globalization.CultureInfo.InvariantCulture);
                     auxcodigomunicipio = nfse.CompNfse[0].Nfse.InfNfse.OrgaoGerador.CodigoMunicipio.ToString();
                     auxuf = nfse.CompNfse[0].Nfse.InfNfse.OrgaoGerador.Uf;
                     auxcompetencia = nfse.CompNfse[0].Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Competencia.ToString("yyyy-MM-ddTHH:mm:ss");
-                    auxvalorservicos = nfse.CompNfse[0].Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Servico.Valores.ValorServicos.ToString();
+                    auxvalorservicos = nfse.CompNfse[0].Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Servico.Valores.ValorServicos.ToString(System.Globalization.CultureInfo.InvariantCulture);
                     auxissretido = nfse.CompNfse[0].Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Servico.IssRetido.ToString();
                     auxitemlistaservico = nfse.CompNfse[0].Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Servico.ItemListaServico;
                     auxdiscriminacao = nfse.CompNfse[0].Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Servico.Discriminacao;
@@ -600,7 +600,7 @@ namespace plugins
                                         "</Valores>" +
                                         "<IssRetido>" + auxissretido + "</IssRetido>" +
                                         "<ItemListaServico>" + auxitemlistaservico + "</ItemListaServico>" +
-                                        "<Discriminacao>" + auxdiscriminacao + "</Discriminacao>" +
+                                        "<Discriminacao>" + System.Security.SecurityElement.Escape(auxdiscriminacao) + "</Discriminacao>" +
                                         "<CodigoMunicipio>" + auxmunicipioincidencia + "</CodigoMunicipio>" +
                                         "<ExigibilidadeISS>" + auxexigibilidadeiss + "</ExigibilidadeISS>" +
                                     "</Servico>" +

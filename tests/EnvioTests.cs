@@ -1,10 +1,12 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Xml;
 using nfsecomum;
 using nfsetipos;
 using plugins;
@@ -38,7 +40,10 @@ namespace tests
         private string Envia()
         {
             string resposta = "";
-            plugin.BeltaroEnviarLoteRps(PluginTests.LeLote(), url, new X509Certificate2("certificado.pfx", "1234"), ref resposta);
+            BeltaroEnviarLoteRpsEnvio lote = PluginTests.LeLote();
+            // A description with characters that the query replies must escape.
+            lote.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.Discriminacao += " & <urgente>";
+            plugin.BeltaroEnviarLoteRps(lote, url, new X509Certificate2("certificado.pfx", "1234"), ref resposta);
             return Regex.Match(resposta, "<Protocolo>(.*)</Protocolo>").Groups[1].Value;
         }
 
@@ -66,7 +71,9 @@ namespace tests
             Assert.Contains("<Numero>1</Numero><CodigoVerificacao>" + Regex.Match(emitida, "<CodigoVerificacao>([0-9A-F]{8})<").Groups[1].Value + "</CodigoVerificacao>", resposta);
             Assert.Contains("<ValorLiquidoNfse>913.50</ValorLiquidoNfse>", resposta);
             Assert.Contains("<ValorServicos>1000.00</ValorServicos>", resposta);
-            Assert.Contains("<Discriminacao>Suporte técnico em informática\nManutenção do sistema de notas</Discriminacao>", resposta);
+            XmlDocument documento = new XmlDocument();
+            documento.LoadXml(resposta);
+            Assert.Equal("Suporte técnico em informática\nManutenção do sistema de notas & <urgente>", documento.GetElementsByTagName("Discriminacao")[0].InnerText);
             Assert.Contains("<Uf>SP</Uf>", resposta);
         }
 
@@ -119,7 +126,17 @@ namespace tests
             BeltaroConsultarNfseEnvio envio = new BeltaroConsultarNfseEnvio { ConsultarNfseFaixaEnvio = new ConsultarNfseFaixaEnvio() };
             envio.ConsultarNfseFaixaEnvio.Prestador = Prestador();
             envio.ConsultarNfseFaixaEnvio.Faixa = new ConsultarNfseFaixaEnvioFaixa { NumeroNfseInicial = "1" };
-            plugin.BeltaroConsultarNfse(envio, url, null, ref resposta);
+            // The values keep the decimal point on a Brazilian program's machine.
+            CultureInfo cultura = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("pt-BR");
+            try
+            {
+                plugin.BeltaroConsultarNfse(envio, url, null, ref resposta);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = cultura;
+            }
             Assert.StartsWith("<ConsultarNfseFaixaResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaNfse><CompNfse>", resposta);
             ConfereNfse(resposta, protocolo);
         }
