@@ -63,8 +63,8 @@ namespace plugins
             stream.Read(buffer, 0, (int)stream.Length);
             string xml = System.Text.Encoding.UTF8.GetString(buffer);
             Log.WriteLine("ENVIO convertido\r\n" + xml);
-            System.Xml.XmlDocument xmlocorrencias = new XmlDocument();
-            xmlocorrencias.LoadXml(xml);
+            System.Xml.XmlDocument xmlenvio = new XmlDocument();
+            xmlenvio.LoadXml(xml);
             if (certificado != null)
             {
                 Log.WriteLine("certificado versao:" + certificado.Version);
@@ -72,17 +72,17 @@ namespace plugins
                 // Signing happens only when a certificate is supplied. Each Rps element gets a
                 // signature that references its InfDeclaracaoPrestacaoServico through the Id
                 // attribute.
-                AssinadorXml.AssinaXML(certificado, "Rps", "Id", "InfDeclaracaoPrestacaoServico", ref xmlocorrencias);
+                AssinadorXml.AssinaXML(certificado, "Rps", "Id", "InfDeclaracaoPrestacaoServico", ref xmlenvio);
             }
-            xml = xmlocorrencias.OuterXml;
-            // Only the outgoing string gets the city namespace. xmlocorrencias keeps the namespace
+            xml = xmlenvio.OuterXml;
+            // Only the outgoing string gets the city namespace. xmlenvio keeps the namespace
             // it was serialized with, and the swap happens after signing, so the signature is
             // computed over the document before the change.
             xml = xml.Replace("xmlns=\"http://www.abrasf.org.br/nfse.xsd\"", "xmlns=\"https://ws.imap.org.br/siam/nfse.xsd\"");
             Log.WriteLine("ENVIO assinado e com o xmlns alterado\r\n" + xml);
             // Validation runs against the nfse_siam.xsd schema under the city namespace, after
             // signing.
-            ValidadorXml.ValidaXML(NAMESPACE, "nfse_siam.xsd", xmlocorrencias);
+            ValidadorXml.ValidaXML(NAMESPACE, "nfse_siam.xsd", xmlenvio);
 
             BasicHttpsBinding_INfse proxysiam = new BasicHttpsBinding_INfse();
             proxysiam.Url = url;
@@ -168,12 +168,12 @@ namespace plugins
             // rejected batch, so the stored error reply is read instead.
             if (!envio.ConsultarLoteRpsEnvio.Protocolo.Contains("."))
             {
-                string protocoloabrasf = envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "." + envio.ConsultarLoteRpsEnvio.Protocolo;
-                resposta = ConverteConsultarResposta("ConsultarLoteRpsResposta", protocoloabrasf);
+                string chave = envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "." + envio.ConsultarLoteRpsEnvio.Protocolo;
+                resposta = ConverteConsultarResposta("ConsultarLoteRpsResposta", chave);
             }
             else
             {
-                resposta = LeArquivoConsultarloteRpsResposta(envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item, envio.ConsultarLoteRpsEnvio.Protocolo);
+                resposta = LeArquivoConsultarLoteRpsResposta(envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item, envio.ConsultarLoteRpsEnvio.Protocolo);
             }
         }
 
@@ -182,8 +182,8 @@ namespace plugins
             Log.WriteLine("plugin_siam BeltaroConsultarNfseRps " + VERSAO);
             // The order CNPJ.Numero.Serie must match the key that GravaArquivosConsulta builds for
             // the second file.
-            string protocoloabrasf = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "." + long.Parse(envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero).ToString() + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie;
-            resposta = ConverteConsultarResposta("ConsultarNfseRpsResposta", protocoloabrasf);
+            string chave = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "." + long.Parse(envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero).ToString() + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie;
+            resposta = ConverteConsultarResposta("ConsultarNfseRpsResposta", chave);
         }
 
         public void BeltaroConsultarNfse(nfsetipos.BeltaroConsultarNfseEnvio envio, string url, System.Security.Cryptography.X509Certificates.X509Certificate2 certificado, ref string resposta)
@@ -193,8 +193,8 @@ namespace plugins
             // characters. int.Parse then drops leading zeros, so the key matches a file named with
             // the bare number. Example: "201700000042" becomes "00000042", then "42".
             string inicial = (envio.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseInicial.Trim().Length > 11 ? envio.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseInicial.Substring(4) : envio.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseInicial);
-            string protocoloabrasf = envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item + "." + int.Parse(inicial).ToString();
-            resposta = ConverteConsultarResposta("ConsultarNfseFaixaResposta", protocoloabrasf);
+            string chave = envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item + "." + int.Parse(inicial).ToString();
+            resposta = ConverteConsultarResposta("ConsultarNfseFaixaResposta", chave);
         }
 
         /// <summary>
@@ -306,7 +306,7 @@ namespace plugins
         /// ConsultarLoteRpsResposta. If no file exists, it builds a Situacao 3 reply naming the
         /// key.
         /// </summary>
-        private string LeArquivoConsultarloteRpsResposta(string cnpj, string protocolo)
+        private string LeArquivoConsultarLoteRpsResposta(string cnpj, string protocolo)
         {
             string chave = cnpj + "." + protocolo;
             string resposta = "";
