@@ -78,7 +78,7 @@ namespace plugins
             // Only the outgoing string gets the city namespace. xmlenvio keeps the namespace
             // it was serialized with, and the swap happens after signing, so the signature is
             // computed over the document before the change.
-            xml = xml.Replace("xmlns=\"http://www.abrasf.org.br/nfse.xsd\"", "xmlns=\"https://ws.imap.org.br/siam/nfse.xsd\"");
+            xml = xml.Replace("xmlns=\"http://www.abrasf.org.br/nfse.xsd\"", "xmlns=\"" + NAMESPACE + "\"");
             Log.WriteLine("ENVIO assinado e com o xmlns alterado\r\n" + xml);
             // Validation runs against the nfse_siam.xsd schema under the city namespace, after
             // signing.
@@ -108,11 +108,10 @@ namespace plugins
                 // The local files are written before the reply is built. If writing fails, the
                 // exception propagates and no reply is returned.
                 GravaArquivosConsulta(xmldoc, envio);
-                XmlNodeList listaprotocolo = xmldoc.GetElementsByTagName("Protocolo", "*");
                 // DataRecebimento is the first RPS emission date, not a time given by the service.
                 resposta = "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><NumeroLote>" + envio.EnviarLoteRpsEnvio.LoteRps.NumeroLote +
                     "</NumeroLote><DataRecebimento>" + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.DataEmissao.ToString("yyyy-MM-ddTHH:mm:ss") +
-                    "</DataRecebimento><Protocolo>" + listaprotocolo[0].InnerText +
+                    "</DataRecebimento><Protocolo>" + protocolo[0].InnerText +
                     "</Protocolo></EnviarLoteRpsResposta>";
             }
             else
@@ -214,8 +213,7 @@ namespace plugins
             string protocolo = lista[0].InnerText;
             // Parsing as long strips leading zeros, so RPS "00012" is stored under "12". The
             // ConsultarNfseRps key parses the caller's number the same way.
-            long auximportante = long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero);
-            string rpsnumero = auximportante.ToString();
+            string rpsnumero = long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero).ToString();
             string rpsserie = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie;
             lista = doc.GetElementsByTagName("Numero", "*");
             string nfsenumero = lista[0].InnerText;
